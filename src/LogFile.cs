@@ -117,6 +117,7 @@ namespace IPSOPC
             m.severity = sev;
             m.source = source;
             m.message = message;
+            _loghub.Show(new List<MsgType> { m });
         }
 
 

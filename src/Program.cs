@@ -74,6 +74,7 @@ namespace IPSOPC
 		{
 			System.Diagnostics.Process.GetCurrentProcess().PriorityClass = System.Diagnostics.ProcessPriorityClass.High;
 			InitDCOM();
+			AppDomain.CurrentDomain.ProcessExit += CurrentDomain_ProcessExit;
 			Application.EnableVisualStyles();
 			Application.SetCompatibleTextRenderingDefault(false);
 			DateTime sTime = DateTime.Now;
