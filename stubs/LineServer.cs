@@ -14,10 +14,15 @@ namespace Stubs
         readonly TcpListener listener;
         readonly List<StreamWriter> peers = new List<StreamWriter>();
 
-        // Raised under the peers' lock, so that nothing is sent between it and the peer's join.
+        // Raised under SyncRoot, so that nothing sent under SyncRoot falls between it and the peer's join.
         public event Action<StreamWriter> Connected;
         public event Action<StreamWriter, string> LineReceived;
         public event Action LastPeerGone;
+
+        public object SyncRoot
+        {
+            get { return peers; }
+        }
 
         public LineServer(string portVariable, int defaultPort)
         {

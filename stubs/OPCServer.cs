@@ -11,7 +11,7 @@ namespace OPCAE
     public class OPCServer
     {
         readonly LineServer clients;
-        volatile bool isReady;
+        bool isReady;
 
         public event EventHandler LastClientGone;
 
@@ -24,8 +24,11 @@ namespace OPCAE
 
         public void ready()
         {
-            isReady = true;
-            clients.Send("ready");
+            lock (clients.SyncRoot)
+            {
+                isReady = true;
+                clients.Send("ready");
+            }
         }
 
         public void FireEvents(DateTime time, uint category, string source, string message)
