@@ -56,7 +56,7 @@ namespace IPSOPC
                 if (rk == null)
                     return rString;
             }
-            rString = rk.GetValue(REG_OPC_START).ToString();
+            rString = rk.GetValue(REG_OPC_START, rString).ToString();
             return rString;
         }
 
@@ -82,7 +82,7 @@ namespace IPSOPC
                 if (rk == null)
                     return rString;
             }
-            rString = rk.GetValue(REG_OPC_END).ToString();
+            rString = rk.GetValue(REG_OPC_END, rString).ToString();
             return rString;
         }
 
@@ -120,7 +120,7 @@ namespace IPSOPC
                 if (rk == null)
                     return rString;
             }
-            rString = rk.GetValue(REG_OPC_LAST_FREEZE).ToString();
+            rString = rk.GetValue(REG_OPC_LAST_FREEZE, rString).ToString();
             return rString;
         }
 

@@ -51,6 +51,9 @@ namespace IPSOPC.Tests
         [Fact]
         public void RegistryRecordsReadBackAndStartBlanksThem()
         {
+            Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree("Software\\ABB Industrial IT\\Robotics IT\\IPS OPC Server", false);
+            Assert.Equal("", RegistryLog.GetOPCEnd());
+            Assert.Equal("", RegistryLog.GetLastFreezedSignal());
             RegistryLog.SetLastFreezedSignal("Signal7");
             RegistryLog.SetRegSignal("Signal8", "On");
             RegistryLog.StartOPC("start");
