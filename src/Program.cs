@@ -62,8 +62,8 @@ namespace IPSOPC
 			-1,
 			IntPtr.Zero,
 			IntPtr.Zero,
-			RpcAuthnLevel.None,
-			RpcImpLevel.Anonymous,
+			RpcAuthnLevel.Connect,
+			RpcImpLevel.Identify,
 			IntPtr.Zero,
 			EoAuthnCap.None,
 			IntPtr.Zero);
