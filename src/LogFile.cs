@@ -301,6 +301,7 @@ namespace IPSOPC
                                   break;
                         }
                     }
+                  reader.Close();
 
 
             }
