@@ -51,7 +51,7 @@ namespace IPSOPC
                     lock (_logFile)
                     {
 
-                        _logFile.WriteLine(DateTime.Now.ToString("MM/dd/yyyy hh:mm:ss.fff tt") + ": " + msg);
+                        _logFile.WriteLine(ts.ToString("MM/dd/yyyy hh:mm:ss.fff tt") + ": " + msg);
                         _logFile.Flush();
                     }
                 }
