@@ -14,6 +14,7 @@ namespace IPSOPC
 
         static string _path;
         static System.IO.StreamWriter _logFile;
+        static readonly object _lock = new object();
 
       
 
@@ -44,13 +45,13 @@ namespace IPSOPC
             try
             {
 
-                DeleteFileIfMaximumSizeReached();
                 if (_logFile != null)
                 {
 
-                    lock (_logFile)
+                    lock (_lock)
                     {
-
+                        // The rollover runs under the same lock, so no write meets a closed writer.
+                        DeleteFileIfMaximumSizeReached();
                         _logFile.WriteLine(ts.ToString("MM/dd/yyyy hh:mm:ss.fff tt") + ": " + msg);
                         _logFile.Flush();
                     }
