@@ -19,7 +19,7 @@ namespace IPSOPC.Tests
             IPSReady.SetTimerInfo("100", "2");
             sinceStart.Start();
             IPSOPCServer.Initialize(AppDomain.CurrentDomain.BaseDirectory, new Version(1, 0), "IPSOPC", "Tests");
-            foreach (string old in Directory.GetFiles(IPSOPCServer.strIPSAppDataPath, "IPS OPC Server-*.log"))
+            foreach (string old in Directory.GetFiles(IPSOPCServer.strIPSAppDataPath, "IPS OPC Server*.log"))
                 File.Delete(old);
             return port;
         }
