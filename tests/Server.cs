@@ -52,7 +52,14 @@ namespace IPSOPC.Tests
         }
 
         public Peer Controller() { return new Peer(iciPort); }
-        public Peer OpcClient() { return new Peer(opcPort); }
+        // The runtime takes in a client on a thread of its own once the connection is made: give it
+        // that moment, so that no event is fired before the client is there to be sent it.
+        public Peer OpcClient()
+        {
+            Peer client = new Peer(opcPort);
+            Thread.Sleep(300);
+            return client;
+        }
 
         public static void WaitFor(Func<bool> condition)
         {
