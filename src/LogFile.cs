@@ -322,19 +322,15 @@ namespace IPSOPC
             
             // get the element at 2 and then replace the 'Msg' with "" --> results in 4140
             string code = references[2];
-            int Index1 = 0;
             // The first five characters of the third segment are dropped before the code. The
             // segment must be at least that long, and it must contain ']' or Remove throws.
             code = code.Remove(0, 5);
-            Index1 = code.IndexOf(']');
-            code = code.Remove(Index1);
+            code = code.Remove(code.IndexOf(']'));
            
 
             // get the element 3 and find the position of the ] and then remove the ]
             string source =references[3];
-            int Index = 0;
-            Index = source.IndexOf(']');
-            source = source.Remove(Index);
+            source = source.Remove(source.IndexOf(']'));
 
 
             // The result is the code, a space, then the instance, for example "4140 2".

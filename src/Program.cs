@@ -77,8 +77,7 @@ namespace IPSOPC
 			AppDomain.CurrentDomain.ProcessExit += CurrentDomain_ProcessExit;
 			Application.EnableVisualStyles();
 			Application.SetCompatibleTextRenderingDefault(false);
-			DateTime sTime = DateTime.Now;
-			RegistryLog.StartOPC(sTime.ToString());
+			RegistryLog.StartOPC(DateTime.Now.ToString());
 			IPSOPCServer.Initialize(Application.StartupPath, new Version(Application.ProductVersion), Application.CompanyName, Application.ProductName);
 			WriteLog.ShowMsg(null, ABB.Robotics.Paint.Logging.Log.Severity.Information, "OPC Start Ver 1.0 ", Application.ProductVersion);
 			Application.Run();

@@ -160,8 +160,7 @@ namespace IPSOPC
             }
             catch (Exception)
             {
-                string sFinal = "1";
-                return sFinal;
+                return "1";
             }
         }
     }
