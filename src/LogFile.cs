@@ -145,7 +145,7 @@ namespace IPSOPC
             try
             {
 
-                string int_path = IPSOPCServer.GetFriendlyNodePath(node);
+                string nodePath = IPSOPCServer.GetFriendlyNodePath(node);
 
                 // The category is the severity value times 200, so a severity of 2 gives 400;
                 // Emergency always maps to category 0.
@@ -153,7 +153,7 @@ namespace IPSOPC
 
                 if (source != "elog")
                 {
-                    LogFile.ShowMsg(int_path, timestamp, severity, source,  message + " : Test");
+                    LogFile.ShowMsg(nodePath, timestamp, severity, source,  message + " : Test");
                 }
 
                 // Only entries tagged "elog" become OPC events; all other sources go only to the
@@ -166,13 +166,13 @@ namespace IPSOPC
                      {
                         elogmessage = LanguageSupport.GetErrorTitle(message);
                        
-                        IPSOPCServer.OPCServer.FireEvents(timestamp, eventCategory, int_path,     elogmessage);
+                        IPSOPCServer.OPCServer.FireEvents(timestamp, eventCategory, nodePath,     elogmessage);
                     }
                     catch (Exception)
                     {
                         // If the title lookup throws, the event still fires, with the raw message
                         // and ":elog" appended to the node path.
-                        IPSOPCServer.OPCServer.FireEvents(timestamp, eventCategory, int_path + ":" + source, "Unknown Message: " + message);
+                        IPSOPCServer.OPCServer.FireEvents(timestamp, eventCategory, nodePath + ":" + source, "Unknown Message: " + message);
                     }
                 }
 
