@@ -334,11 +334,11 @@ namespace IPSOPC
 
 
             // The result is the code, a space, then the instance, for example "4140 2".
-            string mgmessage = code + " " + source;
-            Console.WriteLine(mgmessage);
+            string msgcode = code + " " + source;
+            Console.WriteLine(msgcode);
 
             Console.Read();
-            return mgmessage;
+            return msgcode;
         }
 
 
