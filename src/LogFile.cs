@@ -353,7 +353,7 @@ namespace IPSOPC
             string[] words = msgcode.Split(new char[] { ' ' });
 
 
-            // default text is last message code
+            // default text is empty
             string msgtext = "";
              try
                {
