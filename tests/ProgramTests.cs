@@ -2,7 +2,7 @@ using Xunit;
 
 namespace IPSOPC.Tests
 {
-    public class JobTests
+    public class ProgramTests
     {
         [Fact]
         public void StartRecordsTheStartAndLogsTheVersion()
